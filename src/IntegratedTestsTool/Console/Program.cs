@@ -216,12 +216,20 @@ public static class Program
         if (readySignal is not null)
         {
             DebugOutput.WriteLine($"Waiting for \"{app.ReadyWhenOutputContains}\" (timeout {app.StartupTimeoutSeconds}s)...");
-            // On timeout the wait faults with TimeoutException, which is not caught and ends the
-            // run. If the signal arrives first, TrySetException does nothing.
+            // On timeout the wait faults with TimeoutException, which stops the application and
+            // ends the run. If the signal arrives first, TrySetException does nothing.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(app.StartupTimeoutSeconds));
             cts.Token.Register(() => readySignal.TrySetException(
                 new TimeoutException($"Application did not output \"{app.ReadyWhenOutputContains}\" within {app.StartupTimeoutSeconds}s.")));
-            await readySignal.Task;
+            try
+            {
+                await readySignal.Task;
+            }
+            catch (TimeoutException)
+            {
+                await new ProcessHandle(process).DisposeAsync();
+                throw;
+            }
             DebugOutput.WriteLine("Ready signal received.");
         }
 
