@@ -51,11 +51,14 @@ namespace IntegratedTestsTool.Console.Core
                 else
                 {
                     // Falls back to application/octet-stream when no Content-Type header was
-                    // declared.
+                    // declared. Parsed, so a declared charset or other parameter is kept; the
+                    // UTF-8 charset is added only when none was declared.
+                    var mediaType = MediaTypeHeaderValue.Parse(contentType ?? "application/octet-stream");
+                    mediaType.CharSet ??= Encoding.UTF8.WebName;
                     message.Content = new StringContent(
                         request.Body,
                         Encoding.UTF8,
-                        contentType ?? "application/octet-stream");
+                        mediaType);
                 }
             }
 
@@ -68,8 +71,12 @@ namespace IntegratedTestsTool.Console.Core
                     continue;
                 }
 
-                // Without validation, so values from the file are passed through as written.
-                message.Headers.TryAddWithoutValidation(headerName, headerValue);
+                // Without validation, so values from the file are passed through as written. Other
+                // content headers (Content-Language, ...) are refused here and go on the content.
+                if (!message.Headers.TryAddWithoutValidation(headerName, headerValue))
+                {
+                    message.Content?.Headers.TryAddWithoutValidation(headerName, headerValue);
+                }
             }
 
             return message;

@@ -117,9 +117,9 @@ namespace IntegratedTestsTool.Console.Core
                 {
                     var headerLine = lines[i].TrimEnd('\r');
 
-                    // The first blank line ends headers; lines without a colon are ignored, and a
-                    // repeated header keeps its last value.
-                    if (string.IsNullOrWhiteSpace(headerLine))
+                    // The first blank line, a separator or a name comment ends headers; lines
+                    // without a colon are ignored, and a repeated header keeps its last value.
+                    if (string.IsNullOrWhiteSpace(headerLine) || SeparatorRegex.IsMatch(headerLine) || NameRegex.IsMatch(headerLine))
                     {
                         break;
                     }
@@ -133,7 +133,8 @@ namespace IntegratedTestsTool.Console.Core
                     i++;
                 }
 
-                // Body: everything up to the next separator or the start of a file script block.
+                // Body: everything up to the next separator, name comment or the start of a file
+                // script block.
                 // A file script is a fenced block that appears on a line of its own.
                 if (i < lines.Length && string.IsNullOrWhiteSpace(lines[i].TrimEnd('\r')))
                 {
@@ -185,9 +186,9 @@ namespace IntegratedTestsTool.Console.Core
             {
                 var line = lines[i].TrimEnd('\r');
 
-                // A fence line ends the body, so a body cannot contain a line starting with three
-                // backticks.
-                if (SeparatorRegex.IsMatch(line) || FenceOpenRegex.IsMatch(line))
+                // A fence line or the next request's name comment ends the body, so a body cannot
+                // contain a line starting with three backticks or "###".
+                if (SeparatorRegex.IsMatch(line) || FenceOpenRegex.IsMatch(line) || NameRegex.IsMatch(line))
                 {
                     break;
                 }

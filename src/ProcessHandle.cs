@@ -23,10 +23,10 @@ namespace IntegratedTestsTool.Console.Core
         public async ValueTask DisposeAsync()
         {
             var current = process;
-            // An exited process is returned early without Dispose, so its Process object is not
-            // released here.
+            // An exited process needs no kill, but its Process object is still released.
             if (current == null || current.HasExited)
             {
+                current?.Dispose();
                 return;
             }
 

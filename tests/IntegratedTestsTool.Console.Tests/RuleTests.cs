@@ -16,11 +16,11 @@ public class RuleTests
         var source = string.Join("\r\n",
             "this line is not a request", "### first", "", "post http://h/a", "X-A: 1", "no colon", "x-a: 2", "",
             "line 1", "", "line 2", "````cs ignored words", "var s = \"```\";", "```", "````", "---",
-            "GET http://h/b", "", "---", "---");
+            "GET http://h/b", "", "---", "---", "GET http://h/c", "---", "GET http://h/d", "", "### e", "GET http://h/e");
 
         var requests = new HttpFileParser().Parse(source);
 
-        Assert.Equal(2, requests.Count);
+        Assert.Equal(5, requests.Count);
         var first = requests[0];
         Assert.Equal(("first", "POST", "http://h/a"), (first.Name, first.Method, first.Url));
         Assert.Equal("2", Assert.Single(first.Headers).Value);
@@ -28,6 +28,8 @@ public class RuleTests
         Assert.Equal(("cs", "var s = \"```\";\n```"), (first.ScriptLanguage, first.Script!.ReplaceLineEndings("\n")));
         var second = requests[1];
         Assert.Equal(("", "GET", null, null), (second.Name, second.Method, second.Body, second.Script));
+        Assert.Equal(["http://h/c", "http://h/d", "http://h/e"], requests.Skip(2).Select(r => r.Url));
+        Assert.Equal((null, "e"), (requests[3].Body, requests[4].Name));
     }
 
     [Fact]
@@ -87,8 +89,10 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task MultipartKeepsNamedPartsAndNeedsABoundary()
+    public async Task BodiesKeepTheirDeclaredContentTypeAndMultipartNeedsABoundary()
     {
+        Assert.Equal("application/json; charset=utf-8", (await SendAsync("application/json; charset=utf-8", "{}")).ContentType);
+
         var body = "--B\nContent-Disposition: form-data; filename=\"nameless.txt\"\n\ndropped\n" +
                    "--B\nContent-Disposition: form-data; name=\"kept\"\n\nvalue\n--B--";
 
