@@ -38,9 +38,7 @@ namespace IntegratedTestsTool.Console.Core
             // a body.
             if (request.Body != null)
             {
-                string? contentType = null;
-                
-                request.Headers.TryGetValue("Content-Type", out contentType);
+                request.Headers.TryGetValue("Content-Type", out var contentType);
 
                 if (contentType?.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase) is true)
                 {
